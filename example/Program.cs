@@ -20,8 +20,10 @@ static class Program
             int failed = 0;
             for (int i = 1; i < args.Length; i++)
             {
-                XmlDocument envelope = signTools.signfileKeepCertificate(args[i]);
-                if (envelope == null) { Console.WriteLine("Could not sign " + args[i]); failed++; continue; }
+                XmlDocument envelope;
+                try { envelope = signTools.signfileKeepCertificate(args[i]); }
+                catch (Exception e) { Console.WriteLine("Could not sign " + args[i] + ": " + e.Message); failed++; continue; }
+                if (envelope == null) { Console.WriteLine("No certificate was chosen for " + args[i]); failed++; continue; }
                 envelope.Save(args[i] + ".xml");
                 Console.WriteLine(args[i] + ".xml");
             }

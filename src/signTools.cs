@@ -209,7 +209,7 @@ namespace Signitdll
             }
             catch
             {
-                return null;
+                throw;
             }
         }
 
@@ -257,6 +257,7 @@ namespace Signitdll
             {
                 SignedXml signedXml = new SignedXml(source);
                 XmlNodeList nodeList = source.GetElementsByTagName("Signature");
+                if (nodeList.Count == 0) return false;
                 signedXml.LoadXml((XmlElement)nodeList[0]);
                 return signedXml.CheckSignature(this.certificate, false);
 

@@ -69,7 +69,7 @@ public class SignToolsTests : IDisposable
         Answer("1\n");
         Assert.NotNull(signTools.signfileKeepCertificate(WriteFile("a.txt", "a")));
         Assert.NotNull(signTools.signfileKeepCertificate(WriteFile("b.txt", "b")));
-        Assert.Null(signTools.signfileKeepCertificate(Path.Combine(dir, "missing.txt")));
+        Assert.Throws<IOException>(() => signTools.signfileKeepCertificate(Path.Combine(dir, "missing.txt")));
 
         signTools.ResetCertification();
         Answer("\n");
@@ -77,13 +77,14 @@ public class SignToolsTests : IDisposable
     }
 
     [Fact]
-    public void Load_ChangedContentIsNotValid_MissingFileThrows()
+    public void Load_ChangedContentOrNoSignatureIsNotValid_MissingFileThrows()
     {
         Answer("1\n");
         XmlDocument envelope = signTools.signfile(WriteFile("a.txt", "original"));
         envelope.SelectSingleNode("//DocumentContent").InnerText = Convert.ToBase64String(new byte[] { 1, 2, 3 });
 
         Assert.False(signTools.load(Save(envelope)).isValid());
+        Assert.False(signTools.load(WriteFile("unsigned.xml", "<DocumentEnvelope><SignaturePackage/></DocumentEnvelope>")).isValid());
         Assert.Throws<IOException>(() => signTools.load(Path.Combine(dir, "missing.xml")));
     }
 
