@@ -6,7 +6,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Pkcs;
 
 
 namespace Signitdll
@@ -20,7 +19,7 @@ namespace Signitdll
                 throw new IOException("The file " + sourceFilePath + " does not exist.");
 
 
-            string inputContent = Convert.ToBase64String(System.IO.File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
+            string inputContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
 
             X509Certificate2 selectedCert = selectCert();
             if (selectedCert == null) return null;
@@ -122,7 +121,7 @@ namespace Signitdll
                     throw new IOException("The file " + sourceFilePath + " does not exist.");
 
 
-                string inputContent = Convert.ToBase64String(System.IO.File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
+                string inputContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
 
 
                 if (cert == null) cert = selectCert();
@@ -219,7 +218,7 @@ namespace Signitdll
             store.Open(OpenFlags.OpenExistingOnly);
 
             X509Certificate2Collection certColl = store.Certificates;
-            X509Certificate2Collection selectedcerts = certColl.Find(X509FindType.FindByTimeValid, DateTime.Now, true); ;
+            X509Certificate2Collection selectedcerts = certColl.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
             selectedcerts = selectedcerts.Find(X509FindType.FindByIssuerName, "PersonalID", true);
 
             X509Certificate2Collection scollection = X509Certificate2UI.SelectFromCollection(selectedcerts,
