@@ -115,101 +115,94 @@ namespace Signitdll
 
         public static XmlDocument signfileKeepCertificate(string sourceFilePath)
         {
-            try
+            if (!File.Exists(sourceFilePath))
+                throw new IOException("The file " + sourceFilePath + " does not exist.");
+
+
+            string inputContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
+
+
+            if (cert == null) cert = selectCert();
+            if (cert == null) return null;
+            AsymmetricAlgorithm key = cert.PrivateKey;      //PRIVATE KEY
+
+            StringBuilder skeleton = new StringBuilder();
+            skeleton.AppendLine("<DocumentEnvelope>");
+            skeleton.AppendLine("<SignaturePackage>");
+            skeleton.AppendLine("<Certificate>");
+            skeleton.AppendLine("<CertBase64>" + Convert.ToBase64String(cert.RawData) + "</CertBase64>");
+            skeleton.AppendLine("</Certificate>");
+            skeleton.AppendLine("</SignaturePackage>");
+            skeleton.AppendLine("</DocumentEnvelope>");
+
+
+
+            XmlDocument sampleDoc = new XmlDocument();
+            sampleDoc.PreserveWhitespace = false;
+            sampleDoc.LoadXml(skeleton.ToString());
+
+            StringBuilder xmlString = new StringBuilder();
+            xmlString.AppendLine("<Object Id=\"SignedDoc\">");
+            xmlString.AppendLine("<DocumentOriginName>" + SecurityElement.Escape(Path.GetFileNameWithoutExtension(sourceFilePath)) + "</DocumentOriginName>");
+            xmlString.AppendLine("<DocumentExtension>" + SecurityElement.Escape(Path.GetExtension(sourceFilePath).TrimStart('.')) + "</DocumentExtension>");
+            xmlString.AppendLine("<DocumentCreationDate>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") + "</DocumentCreationDate>");
+            xmlString.AppendLine("<DocumentContent>" + inputContent + "</DocumentContent>");
+            xmlString.AppendLine("</Object>");
+
+            XmlDocument xmlTarget = new XmlDocument();
+            xmlTarget.PreserveWhitespace = false;
+            xmlTarget.LoadXml(xmlString.ToString());
+
+
+
+            SignedXml signedXml = new SignedXml(sampleDoc);
+
+            signedXml.SigningKey = key;
+
+            Reference reference = new Reference();
+
+            DataObject dataObject = new DataObject();
+            dataObject.Data = xmlTarget.FirstChild.ChildNodes;
+            dataObject.Id = "SignedDoc";
+
+            signedXml.AddObject(dataObject);
+
+            reference.Uri = "#SignedDoc";
+
+
+
+            signedXml.AddReference(reference);
+
+            // Create a new KeyInfo object
+            KeyInfo keyInfo = new KeyInfo();
+
+            // Load the key into a new KeyInfoNode.
+            keyInfo.AddClause(new RSAKeyValue((RSA)key));
+            // Add the KeyInfo object to the SignedXml object.
+            signedXml.KeyInfo = keyInfo;
+
+            signedXml.ComputeSignature();
+
+            XmlElement xmlDigitalSignature = signedXml.GetXml();
+
+            XmlNode parentNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+            XmlNode childNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+
+
+            parentNode.InsertBefore(sampleDoc.ImportNode(xmlDigitalSignature, true), childNode);
+
+
+
+
+            if (sampleDoc.FirstChild is XmlDeclaration)
             {
-                if (!File.Exists(sourceFilePath))
-                    throw new IOException("The file " + sourceFilePath + " does not exist.");
-
-
-                string inputContent = Convert.ToBase64String(File.ReadAllBytes(sourceFilePath));   //FILE CONTENT
-
-
-                if (cert == null) cert = selectCert();
-                if (cert == null) return null;
-                AsymmetricAlgorithm key = cert.PrivateKey;      //PRIVATE KEY
-
-                StringBuilder skeleton = new StringBuilder();
-                skeleton.AppendLine("<DocumentEnvelope>");
-                skeleton.AppendLine("<SignaturePackage>");
-                skeleton.AppendLine("<Certificate>");
-                skeleton.AppendLine("<CertBase64>" + Convert.ToBase64String(cert.RawData) + "</CertBase64>");
-                skeleton.AppendLine("</Certificate>");
-                skeleton.AppendLine("</SignaturePackage>");
-                skeleton.AppendLine("</DocumentEnvelope>");
-
-
-
-                XmlDocument sampleDoc = new XmlDocument();
-                sampleDoc.PreserveWhitespace = false;
-                sampleDoc.LoadXml(skeleton.ToString());
-
-                StringBuilder xmlString = new StringBuilder();
-                xmlString.AppendLine("<Object Id=\"SignedDoc\">");
-                xmlString.AppendLine("<DocumentOriginName>" + SecurityElement.Escape(Path.GetFileNameWithoutExtension(sourceFilePath)) + "</DocumentOriginName>");
-                xmlString.AppendLine("<DocumentExtension>" + SecurityElement.Escape(Path.GetExtension(sourceFilePath).TrimStart('.')) + "</DocumentExtension>");
-                xmlString.AppendLine("<DocumentCreationDate>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") + "</DocumentCreationDate>");
-                xmlString.AppendLine("<DocumentContent>" + inputContent + "</DocumentContent>");
-                xmlString.AppendLine("</Object>");
-
-                XmlDocument xmlTarget = new XmlDocument();
-                xmlTarget.PreserveWhitespace = false;
-                xmlTarget.LoadXml(xmlString.ToString());
-
-
-
-                SignedXml signedXml = new SignedXml(sampleDoc);
-
-                signedXml.SigningKey = key;
-
-                Reference reference = new Reference();
-
-                DataObject dataObject = new DataObject();
-                dataObject.Data = xmlTarget.FirstChild.ChildNodes;
-                dataObject.Id = "SignedDoc";
-
-                signedXml.AddObject(dataObject);
-
-                reference.Uri = "#SignedDoc";
-
-
-
-                signedXml.AddReference(reference);
-
-                // Create a new KeyInfo object
-                KeyInfo keyInfo = new KeyInfo();
-
-                // Load the key into a new KeyInfoNode.
-                keyInfo.AddClause(new RSAKeyValue((RSA)key));
-                // Add the KeyInfo object to the SignedXml object.
-                signedXml.KeyInfo = keyInfo;
-
-                signedXml.ComputeSignature();
-
-                XmlElement xmlDigitalSignature = signedXml.GetXml();
-
-                XmlNode parentNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
-                XmlNode childNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
-
-
-                parentNode.InsertBefore(sampleDoc.ImportNode(xmlDigitalSignature, true), childNode);
-
-
-
-
-                if (sampleDoc.FirstChild is XmlDeclaration)
-                {
-                    sampleDoc.RemoveChild(sampleDoc.FirstChild);
-                }
-
-
-
-
-                return sampleDoc;
+                sampleDoc.RemoveChild(sampleDoc.FirstChild);
             }
-            catch
-            {
-                throw;
-            }
+
+
+
+
+            return sampleDoc;
         }
 
         static X509Certificate2 selectCert()
