@@ -211,16 +211,16 @@ namespace Signitdll
             store.Open(OpenFlags.OpenExistingOnly);
 
             X509Certificate2Collection certColl = store.Certificates;
-            X509Certificate2Collection selectedcerts = certColl.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
-            selectedcerts = selectedcerts.Find(X509FindType.FindByIssuerName, "PersonalID", true);
+            X509Certificate2Collection validCerts = certColl.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
+            validCerts = validCerts.Find(X509FindType.FindByIssuerName, "PersonalID", true);
 
-            X509Certificate2Collection scollection = X509Certificate2UI.SelectFromCollection(selectedcerts,
+            X509Certificate2Collection selectedCerts = X509Certificate2UI.SelectFromCollection(validCerts,
                 "בחר תעודה", "בחר תעודה לחתימת הקובץ", X509SelectionFlag.SingleSelection);
 
             store.Close();
 
-            if (scollection.Count == 0) return null;
-            else return scollection[0];
+            if (selectedCerts.Count == 0) return null;
+            else return selectedCerts[0];
         }
 
         public static Envelope load(string sourceFilePath)
@@ -258,8 +258,8 @@ namespace Signitdll
             {
                 get 
                 {
-                    XmlNode l = source.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate/CertBase64");
-                    return new X509Certificate2(Convert.FromBase64String(l.InnerText));
+                    XmlNode certBase64Node = source.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate/CertBase64");
+                    return new X509Certificate2(Convert.FromBase64String(certBase64Node.InnerText));
                 }
             }
         
