@@ -36,9 +36,9 @@ namespace Signitdll
 
 
 
-            XmlDocument sampleDoc = new XmlDocument();
-            sampleDoc.PreserveWhitespace = false;
-            sampleDoc.LoadXml(skeleton.ToString());
+            XmlDocument envelopeDoc = new XmlDocument();
+            envelopeDoc.PreserveWhitespace = false;
+            envelopeDoc.LoadXml(skeleton.ToString());
          
             StringBuilder xmlString = new StringBuilder();
             xmlString.AppendLine("<Object Id=\"SignedDoc\">");
@@ -56,7 +56,7 @@ namespace Signitdll
 
 
 
-            SignedXml signedXml = new SignedXml(sampleDoc);
+            SignedXml signedXml = new SignedXml(envelopeDoc);
 
             signedXml.SigningKey = key;
 
@@ -86,24 +86,24 @@ namespace Signitdll
 
             XmlElement xmlDigitalSignature = signedXml.GetXml();
 
-            XmlNode parentNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
-            XmlNode childNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+            XmlNode parentNode = envelopeDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+            XmlNode childNode = envelopeDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
 
 
-            parentNode.InsertBefore(sampleDoc.ImportNode(xmlDigitalSignature, true), childNode);
+            parentNode.InsertBefore(envelopeDoc.ImportNode(xmlDigitalSignature, true), childNode);
 
 
 
 
-            if (sampleDoc.FirstChild is XmlDeclaration) 
+            if (envelopeDoc.FirstChild is XmlDeclaration) 
             {
-                sampleDoc.RemoveChild(sampleDoc.FirstChild);
+                envelopeDoc.RemoveChild(envelopeDoc.FirstChild);
             }
 
 
 
 
-            return sampleDoc;
+            return envelopeDoc;
 
 
 
@@ -137,9 +137,9 @@ namespace Signitdll
 
 
 
-            XmlDocument sampleDoc = new XmlDocument();
-            sampleDoc.PreserveWhitespace = false;
-            sampleDoc.LoadXml(skeleton.ToString());
+            XmlDocument envelopeDoc = new XmlDocument();
+            envelopeDoc.PreserveWhitespace = false;
+            envelopeDoc.LoadXml(skeleton.ToString());
 
             StringBuilder xmlString = new StringBuilder();
             xmlString.AppendLine("<Object Id=\"SignedDoc\">");
@@ -155,7 +155,7 @@ namespace Signitdll
 
 
 
-            SignedXml signedXml = new SignedXml(sampleDoc);
+            SignedXml signedXml = new SignedXml(envelopeDoc);
 
             signedXml.SigningKey = key;
 
@@ -185,24 +185,24 @@ namespace Signitdll
 
             XmlElement xmlDigitalSignature = signedXml.GetXml();
 
-            XmlNode parentNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
-            XmlNode childNode = sampleDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
+            XmlNode parentNode = envelopeDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage");
+            XmlNode childNode = envelopeDoc.SelectSingleNode("/DocumentEnvelope/SignaturePackage/Certificate");
 
 
-            parentNode.InsertBefore(sampleDoc.ImportNode(xmlDigitalSignature, true), childNode);
+            parentNode.InsertBefore(envelopeDoc.ImportNode(xmlDigitalSignature, true), childNode);
 
 
 
 
-            if (sampleDoc.FirstChild is XmlDeclaration)
+            if (envelopeDoc.FirstChild is XmlDeclaration)
             {
-                sampleDoc.RemoveChild(sampleDoc.FirstChild);
+                envelopeDoc.RemoveChild(envelopeDoc.FirstChild);
             }
 
 
 
 
-            return sampleDoc;
+            return envelopeDoc;
         }
 
         static X509Certificate2 selectCert()
